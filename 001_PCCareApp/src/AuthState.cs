@@ -20,7 +20,7 @@ namespace PCCare.App
     public static class AuthState
     {
         // 服务器地址
-        private const string BaseUrl = "https://licence-server.example";
+        private static string BaseUrl => Environment.GetEnvironmentVariable("PCCARE_LICENCE_URL") ?? "https://licence-server.example";
 
         /// <summary>登录时「记住登录状态」——关掉后 token 只在内存里，关软件就丢。</summary>
         public static bool RememberMe { get; set; } = true;

@@ -143,7 +143,7 @@ public static class OptimizeAdvisor
 
         // The status code is not checked here. A non-success reply is still parsed, and only a
         // reply that cannot be parsed reports the status.
-        using var resp = await Http.PostAsJsonAsync("https://service.example/api/optimize/analyze", body);
+        using var resp = await Http.PostAsJsonAsync((Environment.GetEnvironmentVariable("PCCARE_SERVICE_URL") ?? "https://service.example") + "/api/optimize/analyze", body);
         var json = await resp.Content.ReadAsStringAsync();
 
         Envelope? res;
@@ -183,12 +183,12 @@ public static class OptimizeAdvisor
         // Dropped ids from the server and unknown ids both end up in Rejected and are never run.
         foreach (var a in res.Actions ?? new List<ActionDto>())
         {
-            // Only the reason comes from the server. Id, label and kind come from the local map,
-            // and risk is left at its default.
+            // Only the reason comes from the server. Id, label, kind and risk come from the local
+            // map.
             if (map.TryGetValue(a.Id, out var d))
                 actions.Add(new AdviceItem
                 {
-                    Id = d.Id, Label = d.Label, Kind = d.Kind, Reason = a.Reason ?? "",
+                    Id = d.Id, Label = d.Label, Kind = d.Kind, Risk = d.Risk, Reason = a.Reason ?? "",
                 });
             else
                 rejected.Add(a.Id);

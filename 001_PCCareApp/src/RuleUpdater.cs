@@ -29,7 +29,7 @@ namespace PCCare.App;
 /// </summary>
 public static class RuleUpdater
 {
-    private const string BaseUrl = "https://service.example";
+    private static string BaseUrl => Environment.GetEnvironmentVariable("PCCARE_SERVICE_URL") ?? "https://service.example";
 
     /// <summary>
     /// A short 15-second timeout is used because a failure falls back silently to the built-in

@@ -24,7 +24,7 @@ public static class Telemetry
     /// The same endpoint host also appears as UpdateChecker.BaseUrl, and the two are kept
     /// separately, so changing one does not change the other.
     /// </summary>
-    private const string BaseUrl = "https://service.example";
+    private static string BaseUrl => Environment.GetEnvironmentVariable("PCCARE_SERVICE_URL") ?? "https://service.example";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
     private static readonly List<TEvent> Events = new();
     private static readonly object Gate = new();
@@ -189,10 +189,10 @@ public static class Telemetry
         {
             Directory.CreateDirectory(DataDir);
             var lines = File.Exists(QueueFile) ? File.ReadAllLines(QueueFile).ToList() : new List<string>();
-            lines.Add(json);
+            // Each payload takes one line in the queue file, so the indented JSON is written back
+            // compactly before it is stored.
+            lines.Add(JsonSerializer.Serialize(JsonSerializer.Deserialize<JsonElement>(json)));
             while (lines.Count > 5) lines.RemoveAt(0);
-            // Each payload takes one line in the queue file. WriteIndented JSON spans several
-            // lines, so ReadAllLines splits one payload into separate lines.
             File.WriteAllLines(QueueFile, lines, Encoding.UTF8);
         }
         catch { }

@@ -25,7 +25,7 @@ public sealed class UpdateInfo
 public static class UpdateChecker
 {
     public const string CurrentVersion = "0.15.0";
-    public const string BaseUrl = "https://service.example";
+    public static string BaseUrl => Environment.GetEnvironmentVariable("PCCARE_SERVICE_URL") ?? "https://service.example";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15) };
 
     private sealed class Envelope
