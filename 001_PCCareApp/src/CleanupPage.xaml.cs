@@ -44,3 +44,75 @@ public sealed class CleanupRow : System.ComponentModel.INotifyPropertyChanged
     public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
     private void Raise(string n) => PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(n));
 }
+
+public partial class CleanupPage : Page
+{
+    private readonly HashSet<string>? _tickIds;
+    private List<CleanupRow> _rows = new();
+
+    /// <summary>tickIds：扫描完以后只勾选这些目标（AI 建议跳过来时用）。</summary>
+    public CleanupPage(IEnumerable<string>? tickIds = null)
+    {
+        InitializeComponent();
+        _tickIds = tickIds?.ToHashSet();
+        Loaded += async (_, _) => { if (_rows.Count == 0) await ScanAsync(); };
+    }
+
+    private async void Scan_Click(object sender, RoutedEventArgs e) => await ScanAsync();
+
+    private async Task ScanAsync()
+    {
+        ScanButton.IsEnabled = CleanButton.IsEnabled = false;
+        MsgText.Text = "";
+        var progress = new Progress<string>(n => StatusText.Text = "正在扫描：" + n);
+        try
+        {
+            var items = await Task.Run(() => JunkCleaner.Preview(progress));
+            if (_tickIds is not null)
+                foreach (var i in items) i.Selected = _tickIds.Contains(i.Target.Id);
+            _rows = items.Select(i => new CleanupRow(i, UpdateTotal)).ToList();
+            RowList.ItemsSource = _rows;
+            UpdateTotal();
+            StatusText.Text = $"扫描完成，共 {items.Count} 项";
+            Telemetry.Track("cleanup.scan", new() { ["outcome"] = "ok" });
+        }
+        catch (Exception ex)
+        {
+            StatusText.Text = "";
+            MsgText.Text = "❌ 扫描失败：" + ex.Message;
+            Telemetry.TrackError("cleanup.scan", ex);
+        }
+        finally { ScanButton.IsEnabled = CleanButton.IsEnabled = true; }
+    }
+
+    private void UpdateTotal()
+    {
+        var picked = _rows.Where(r => r.Selected && r.Item.Target.ManualHint is null).ToList();
+        TotalText.Text = $"已选 {picked.Count} 项，共 {CleanupItem.FormatSize(picked.Sum(r => r.Item.Bytes))}";
+    }
+
+    private async void Clean_Click(object sender, RoutedEventArgs e)
+    {
+        if (!_rows.Any(r => r.Selected)) { MsgText.Text = "请先勾选要清理的项目。"; return; }
+        bool dryRun = DryRunCheck.IsChecked == true, quarantine = QuarantineCheck.IsChecked == true;
+        ScanButton.IsEnabled = CleanButton.IsEnabled = false;
+        var progress = new Progress<string>(n => StatusText.Text = "正在清理：" + n);
+        try
+        {
+            var items = _rows.Select(r => r.Item).ToList();
+            var r = await Task.Run(() => JunkCleaner.Clean(items, dryRun, progress, default, quarantine));
+            var log = JunkCleaner.WriteAuditLog(r);
+            MsgText.Text = string.Join("\n", r.Messages)
+                + $"\n{(r.DryRun ? "预计可释放" : "共释放")} {r.FreedText}" + (r.QuarantinedFiles > 0 ? $"，{r.QuarantinedFiles} 个文件已移入检疫区" : "")
+                + "\n清理记录：" + log;
+            StatusText.Text = r.DryRun ? "预演完成" : "清理完成";
+            Telemetry.Track("cleanup.clean", new() { ["outcome"] = r.FailedFiles == 0 ? "ok" : "partial", ["dry_run"] = r.DryRun });
+        }
+        catch (Exception ex)
+        {
+            MsgText.Text = "❌ 清理失败：" + ex.Message;
+            Telemetry.TrackError("cleanup.clean", ex);
+        }
+        finally { ScanButton.IsEnabled = CleanButton.IsEnabled = true; }
+    }
+}

@@ -44,3 +44,62 @@ public sealed class SpaceRow
     public string ActionLabel => Item.Kind switch { "cache" => "去清理", "user" => "去搬家", _ => "怎么处理？" };
     public Visibility ActionVisible => Visibility.Visible;
 }
+
+public partial class SpaceAnalyzerPage : Page
+{
+    private CancellationTokenSource? _cts;
+
+    public SpaceAnalyzerPage()
+    {
+        InitializeComponent();
+        try
+        {
+            DriveBox.ItemsSource = System.IO.DriveInfo.GetDrives().Where(d => d.DriveType == System.IO.DriveType.Fixed && d.IsReady).Select(d => d.Name).ToList();
+            DriveBox.SelectedIndex = 0;
+        }
+        catch (Exception ex) { MsgText.Text = "❌ 读不到硬盘列表：" + ex.Message; Telemetry.TrackError("space.drives", ex); }
+    }
+
+    private async void Analyze_Click(object sender, RoutedEventArgs e)
+    {
+        if (DriveBox.SelectedItem is not string root) { MsgText.Text = "请先选择一个硬盘。"; return; }
+        _cts = new CancellationTokenSource();
+        var token = _cts.Token;
+        AnalyzeButton.IsEnabled = false; CancelButton.IsEnabled = true;
+        MsgText.Text = "";
+        var progress = new Progress<string>(n => StatusText.Text = "已统计：" + n);
+        try
+        {
+            var items = await Task.Run(() => DiskAnalyzer.Analyze(root, progress: progress, ct: token));
+            RowList.ItemsSource = items.Select((x, i) => new SpaceRow(x, i + 1)).ToList();
+            StatusText.Text = items.Count == 0 ? "没有统计到可读的文件夹" : $"分析完成，列出占用最大的 {items.Count} 个文件夹";
+            Telemetry.Track("space.analyze", new() { ["outcome"] = "ok" });
+        }
+        catch (OperationCanceledException)
+        {
+            StatusText.Text = "已取消";
+            Telemetry.Track("space.analyze", new() { ["outcome"] = "cancelled" });
+        }
+        catch (Exception ex)
+        {
+            StatusText.Text = "";
+            MsgText.Text = "❌ 分析失败：" + ex.Message;
+            Telemetry.TrackError("space.analyze", ex);
+        }
+        finally { AnalyzeButton.IsEnabled = true; CancelButton.IsEnabled = false; }
+    }
+
+    private void Cancel_Click(object sender, RoutedEventArgs e) => _cts?.Cancel();
+
+    /// <summary>缓存 → 垃圾清理页；用户文件夹 → 文件搬家页；其余只说明怎么处理。</summary>
+    private void RowAction_Click(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.DataContext is not SpaceRow row) return;
+        switch (row.Item.Kind)
+        {
+            case "cache": NavigationService?.Navigate(new CleanupPage()); break;
+            case "user": NavigationService?.Navigate(new MoveFilesPage()); break;
+            default: MsgText.Text = row.Title + "：" + row.Advice; break;
+        }
+    }
+}
