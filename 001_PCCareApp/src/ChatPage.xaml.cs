@@ -68,3 +68,47 @@ public sealed class ChatBubble : System.ComponentModel.INotifyPropertyChanged
         Margin = new Thickness(0, 0, 0, 10),
     };
 }
+
+public partial class ChatPage : Page
+{
+    private readonly System.Collections.ObjectModel.ObservableCollection<ChatBubble> _bubbles = new()
+    {
+        ChatBubble.Note("有电脑方面的问题可以直接问我，比如「C 盘为什么总是满」。"),
+    };
+
+    public ChatPage()
+    {
+        InitializeComponent();
+        BubbleList.ItemsSource = _bubbles;
+    }
+
+    private async void Send_Click(object sender, RoutedEventArgs e)
+    {
+        var text = InputBox.Text.Trim();
+        if (text.Length == 0) return;
+        InputBox.Text = "";
+        _bubbles.Add(ChatBubble.User(text));
+        // 提示气泡不算对话内容，只把「我」和助手的话发过去
+        var history = _bubbles.Where(b => b.RoleText != "提示")
+            .Select(b => new ChatMessage { Role = b.RoleText == "我" ? "user" : "assistant", Content = b.Text }).ToList();
+        var ai = ChatBubble.Ai("");
+        _bubbles.Add(ai);
+        SendButton.IsEnabled = false;
+        try
+        {
+            var error = await ChatClient.StreamAsync(history, d => Dispatcher.Invoke(() => { ai.AppendText(d); Scroller.ScrollToEnd(); }));
+            if (error is not null)
+            {
+                if (ai.Text.Length == 0) _bubbles.Remove(ai);
+                _bubbles.Add(ChatBubble.Note(error));
+            }
+            Telemetry.Track("chat.send", new() { ["outcome"] = error is null ? "ok" : "failed" });
+        }
+        catch (Exception ex)
+        {
+            _bubbles.Add(ChatBubble.Note("❌ " + ex.Message));
+            Telemetry.TrackError("chat.send", ex);
+        }
+        finally { SendButton.IsEnabled = true; Scroller.ScrollToEnd(); }
+    }
+}

@@ -32,3 +32,94 @@ public sealed class OptRow : System.ComponentModel.INotifyPropertyChanged
     public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
     private void Raise(string n) => PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(n));
 }
+
+public partial class OptimizePage : Page
+{
+    private readonly List<OptRow> _rows;
+    private readonly List<string> _issues;
+    private List<AdviceItem> _advice = new();
+
+    /// <summary>issues：最近一次体检的建议卡片标题，AI 分析时一起发过去。</summary>
+    public OptimizePage(IEnumerable<string>? issues = null)
+    {
+        InitializeComponent();
+        _issues = issues?.ToList() ?? new();
+        _rows = SystemOptimizer.Items.Select(i => new OptRow(i)).ToList();
+        OptList.ItemsSource = _rows;
+        bool admin;
+        try { admin = new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator); }
+        catch { admin = false; }
+        AdminText.Text = admin ? "" : "⚠️ 当前没有以管理员身份运行，部分优化可能会失败。";
+    }
+
+    private async void Apply_Click(object sender, RoutedEventArgs e)
+    {
+        var ids = _rows.Where(r => r.Selected).Select(r => r.Item.Id).ToList();
+        if (ids.Count == 0) { LogText.Text = "请先勾选要应用的优化项。"; return; }
+        ApplyButton.IsEnabled = false;
+        try
+        {
+            var (ok, fail, logs) = await Task.Run(() => SystemOptimizer.Apply(ids));
+            LogText.Text = string.Join("\n", logs) + $"\n成功 {ok} 项，失败 {fail} 项";
+            foreach (var r in _rows) r.Refresh();
+            Telemetry.Track("optimize.apply", new() { ["outcome"] = fail == 0 ? "ok" : "partial", ["count"] = ids.Count });
+        }
+        catch (Exception ex)
+        {
+            LogText.Text = "❌ " + ex.Message;
+            Telemetry.TrackError("optimize.apply", ex);
+        }
+        finally { ApplyButton.IsEnabled = true; }
+    }
+
+    private async void Analyze_Click(object sender, RoutedEventArgs e)
+    {
+        var problem = ProblemBox.Text.Trim();
+        AnalyzeButton.IsEnabled = ApplyAdviceButton.IsEnabled = false;
+        SummaryText.Text = "AI 正在分析…";
+        AdviceList.ItemsSource = null;
+        try
+        {
+            var r = await Task.Run(() => OptimizeAdvisor.AnalyzeAsync(problem, _issues));
+            // 被拒绝的 id 在 Rejected 里，不会出现在 Items 中，也就不会被当成动作显示
+            _advice = r.Items;
+            AdviceList.ItemsSource = _advice;
+            SummaryText.Text = string.Join("\n", new[] { r.Summary, r.Message }.Where(x => !string.IsNullOrWhiteSpace(x)));
+            ApplyAdviceButton.IsEnabled = _advice.Count > 0;
+            Telemetry.Track("optimize.advice", new() { ["outcome"] = r.Ok ? "ok" : "failed", ["items"] = _advice.Count });
+        }
+        catch (Exception ex) when (ex is System.Net.Http.HttpRequestException or TaskCanceledException)
+        {
+            SummaryText.Text = "连不上 AI 服务（检查一下网络，或者稍后再试）";
+            Telemetry.TrackError("optimize.advice", ex);
+        }
+        catch (Exception ex)
+        {
+            SummaryText.Text = "❌ 分析失败：" + ex.Message;
+            Telemetry.TrackError("optimize.advice", ex);
+        }
+        finally { AnalyzeButton.IsEnabled = true; }
+    }
+
+    private async void ApplyAdvice_Click(object sender, RoutedEventArgs e)
+    {
+        var picked = _advice.Where(a => a.Selected).ToList();
+        if (picked.Count == 0) { LogText.Text = "请先勾选要执行的建议。"; return; }
+        ApplyAdviceButton.IsEnabled = false;
+        try
+        {
+            var (ok, fail, logs) = await Task.Run(() => OptimizeAdvisor.Apply(picked));
+            LogText.Text = string.Join("\n", logs) + $"\n成功 {ok} 项，失败 {fail} 项";
+            foreach (var r in _rows) r.Refresh();
+            Telemetry.Track("optimize.advice_apply", new() { ["outcome"] = fail == 0 ? "ok" : "partial", ["count"] = picked.Count });
+            var cleanIds = OptimizeAdvisor.CleanIdsOf(picked);
+            if (cleanIds.Count > 0) NavigationService?.Navigate(new CleanupPage(cleanIds));
+        }
+        catch (Exception ex)
+        {
+            LogText.Text = "❌ " + ex.Message;
+            Telemetry.TrackError("optimize.advice_apply", ex);
+        }
+        finally { ApplyAdviceButton.IsEnabled = true; }
+    }
+}

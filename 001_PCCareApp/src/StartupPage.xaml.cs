@@ -46,3 +46,49 @@ public sealed class StartupRow : System.ComponentModel.INotifyPropertyChanged
     public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
     private void Raise(string n) => PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(n));
 }
+
+public partial class StartupPage : Page
+{
+    public StartupPage()
+    {
+        InitializeComponent();
+        Loaded += async (_, _) => { if (RowList.ItemsSource is null) await LoadAsync(); };
+    }
+
+    private async void Refresh_Click(object sender, RoutedEventArgs e) => await LoadAsync();
+
+    private async Task LoadAsync()
+    {
+        RefreshButton.IsEnabled = false;
+        MsgText.Text = "";
+        try
+        {
+            var entries = await Task.Run(StartupManager.List);
+            RowList.ItemsSource = entries.Select(x => new StartupRow(x, OnToggle)).ToList();
+            StatusText.Text = entries.Count == 0
+                ? "没有读到启动项（可能是没有，也可能是没有权限读取）"
+                : $"共 {entries.Count} 个，其中 {entries.Count(x => x.Enabled)} 个开机自启";
+        }
+        catch (Exception ex)
+        {
+            StatusText.Text = "读取启动项失败";
+            MsgText.Text = "❌ " + ex.Message;
+            Telemetry.TrackError("startup.list", ex);
+        }
+        finally { RefreshButton.IsEnabled = true; }
+    }
+
+    /// <summary>行里的勾选已经改了 Entry.Enabled；写不进去就退回原状态并说明原因。</summary>
+    private void OnToggle(StartupRow row)
+    {
+        var want = row.Entry.Enabled;
+        if (StartupManager.SetEnabled(row.Entry, want, out var error))
+            MsgText.Text = $"✅ 已{(want ? "启用" : "禁用")}：{row.Name}";
+        else
+        {
+            row.Revert(!want);
+            MsgText.Text = $"❌ {row.Name}：{error}";
+        }
+        Telemetry.Track("startup.toggle", new() { ["outcome"] = row.Entry.Enabled == want ? "ok" : "failed", ["enabled"] = want });
+    }
+}
