@@ -21,8 +21,8 @@ public static class Telemetry
 {
 
     /// <summary>
-    /// The same endpoint host also appears as UpdateChecker.BaseUrl, and the two are kept
-    /// separately, so changing one does not change the other.
+    /// The same endpoint host also appears as UpdateChecker.BaseUrl; the two are kept
+    /// separately, and both follow the PCCARE_SERVICE_URL setting.
     /// </summary>
     private static string BaseUrl => Environment.GetEnvironmentVariable("PCCARE_SERVICE_URL") ?? "https://service.example";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };

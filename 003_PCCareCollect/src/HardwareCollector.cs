@@ -20,6 +20,7 @@ public static class HardwareCollector
     public static HardwareProfile Collect()
     {
         var details = DiskDetails();
+        var trim = TrimEnabled();
         var disks = new List<DiskInfo>();
         try
         {
@@ -36,7 +37,7 @@ public static class HardwareCollector
                         TotalGB = d.TotalSize / 1024.0 / 1024 / 1024,
                         FreeGB = d.AvailableFreeSpace / 1024.0 / 1024 / 1024,
                         Smart = x.Smart ?? "Unknown", Model = x.Model ?? "", MediaType = x.Media ?? "",
-                        TrimEnabled = TrimEnabled(),
+                        TrimEnabled = trim,
                     });
                 }
                 catch { /* 单个盘读不了不影响其他盘 */ }
