@@ -117,6 +117,21 @@ public sealed class ExecuteTests : IDisposable
     }
 
     [Fact]
+    public void RegistryFailuresBecomeErrorResultsInsteadOfThrowing()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        Assert.Empty(StartupManager.List());
+        var entry = new StartupEntry { Name = "Demo", RegName = "Demo", Source = "注册表（当前用户）", Enabled = true };
+        Assert.False(StartupManager.SetEnabled(entry, false, out var error));
+        Assert.StartsWith("修改失败", error);
+        Assert.True(entry.Enabled);
+        Assert.False(SystemOptimizer.IsApplied("game-dvr"));
+        var (ok, fail, logs) = SystemOptimizer.Apply(["game-dvr", "no-such-tweak"]);
+        Assert.Equal((0, 2), (ok, fail));
+        Assert.All(logs, l => Assert.StartsWith("❌", l));
+    }
+
+    [Fact]
     public void GuardedPathsBlockTheProfileAndItsDocumentsButNotTemp()
     {
         var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
