@@ -60,8 +60,7 @@ public partial class OptimizePage : Page
         try
         {
             var (ok, fail, logs) = await Task.Run(() => SystemOptimizer.Apply(ids));
-            LogText.Text = string.Join("\n", logs) + $"\n成功 {ok} 项，失败 {fail} 项";
-            foreach (var r in _rows) r.Refresh();
+            ShowApplied(ok, fail, logs);
             Telemetry.Track("optimize.apply", new() { ["outcome"] = fail == 0 ? "ok" : "partial", ["count"] = ids.Count });
         }
         catch (Exception ex)
@@ -70,6 +69,13 @@ public partial class OptimizePage : Page
             Telemetry.TrackError("optimize.apply", ex);
         }
         finally { ApplyButton.IsEnabled = true; }
+    }
+
+    /// <summary>显示执行日志，并重新读取每个优化项的实际状态。</summary>
+    private void ShowApplied(int ok, int fail, List<string> logs)
+    {
+        LogText.Text = string.Join("\n", logs) + $"\n成功 {ok} 项，失败 {fail} 项";
+        foreach (var r in _rows) r.Refresh();
     }
 
     private async void Analyze_Click(object sender, RoutedEventArgs e)
@@ -109,8 +115,7 @@ public partial class OptimizePage : Page
         try
         {
             var (ok, fail, logs) = await Task.Run(() => OptimizeAdvisor.Apply(picked));
-            LogText.Text = string.Join("\n", logs) + $"\n成功 {ok} 项，失败 {fail} 项";
-            foreach (var r in _rows) r.Refresh();
+            ShowApplied(ok, fail, logs);
             Telemetry.Track("optimize.advice_apply", new() { ["outcome"] = fail == 0 ? "ok" : "partial", ["count"] = picked.Count });
             var cleanIds = OptimizeAdvisor.CleanIdsOf(picked);
             if (cleanIds.Count > 0) NavigationService?.Navigate(new CleanupPage(cleanIds));
