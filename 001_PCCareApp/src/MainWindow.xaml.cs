@@ -15,7 +15,10 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        // 先读出当前状态再挂事件，免得一打开窗口就把设置原样写一遍
         TelemetryCheck.IsChecked = Telemetry.Enabled;
+        TelemetryCheck.Checked += Telemetry_Changed;
+        TelemetryCheck.Unchecked += Telemetry_Changed;
         RefreshAccount();
         NavList.SelectedIndex = 0;
     }
