@@ -126,8 +126,8 @@ public static class RuleUpdater
         {
             var x = Environment.ExpandEnvironmentVariables(p).ToLowerInvariant();
             // For example, "%LOCALAPPDATA%\Foo\Cache" counts as low risk, while any path outside
-            // temp or cache makes the whole target medium risk.
-            return x.Contains("\\temp") || x.EndsWith("temp") || x.Contains("\\cache");
+            // a folder named temp or cache (such as Templates) makes the whole target medium risk.
+            return x.Contains("\\temp\\") || x.EndsWith("\\temp") || x.Contains("\\cache\\") || x.EndsWith("\\cache");
         }) ? "低" : "中";
 
         return new CleanupTarget

@@ -157,9 +157,12 @@ public static class Telemetry
             if (Events.Count == 0) return;
             snapshot = Events.ToList();
         }
+        string? json = null;
         try
         {
-            var json = BuildPayload();
+            // Lo snapshot viene ripreso insieme al payload sotto lo stesso lock, così contiene
+            // esattamente gli eventi spediti.
+            lock (Gate) { snapshot = Events.ToList(); json = BuildPayload(); }
             var resp = await Http.PostAsync($"{BaseUrl}/api/telemetry",
                 new StringContent(json, Encoding.UTF8, "application/json"));
 
@@ -173,13 +176,22 @@ public static class Telemetry
                 _ = TryFlushQueue();
             }
             else
+            {
+                // Gli eventi salvati in coda escono dalla memoria, altrimenti partirebbero due volte.
                 SaveToQueue(json);
+                lock (Gate) { Events.RemoveAll(e => snapshot.Contains(e)); }
+            }
         }
         catch
         {
-            // BuildPayload is called again here because json may not have been built when the
-            // exception was thrown.
-            try { SaveToQueue(BuildPayload()); } catch { }
+            // BuildPayload is called again here only when json was not built before the exception
+            // was thrown.
+            try
+            {
+                SaveToQueue(json ?? BuildPayload());
+                lock (Gate) { Events.RemoveAll(e => snapshot.Contains(e)); }
+            }
+            catch { }
         }
     }
 

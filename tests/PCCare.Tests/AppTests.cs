@@ -113,6 +113,7 @@ public sealed class AppTests : IDisposable
         Assert.All(lines, l => Assert.Equal(Telemetry.InstallId, JsonDocument.Parse(l).RootElement.GetProperty("install_id").GetString()));
 
         _server.Handler = (_, _) => (200, "{}");
+        Telemetry.Track("third");
         await Telemetry.FlushAsync();
         await _server.WaitForRequests(5);
         Assert.Equal(lines, _server.Requests.Skip(3).Select(q => q.Body));
