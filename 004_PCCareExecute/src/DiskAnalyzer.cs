@@ -142,11 +142,12 @@ public static class DiskAnalyzer
         foreach (var d in firstLevel)
         {
             targets.Add((d, 1));
-            // Under Users, each person's subfolders are added at depth 2 so one large profile
-            // shows up on its own. The Users entry itself also stays in targets, so its bytes
+            // Under Users, each person's subfolders are added and measured like first-level
+            // folders, so one large profile shows up on its own; a profile that cannot be listed
+            // is skipped alone. The Users entry itself also stays in targets, so its bytes
             // overlap with these rows.
             if (d.ToLowerInvariant().EndsWith("\\users"))
-                try { foreach (var u in Directory.GetDirectories(d)) foreach (var sub in Directory.GetDirectories(u)) targets.Add((sub, 2)); } catch { }
+                try { foreach (var u in Directory.GetDirectories(d)) try { foreach (var sub in Directory.GetDirectories(u)) targets.Add((sub, 1)); } catch { } } catch { }
         }
 
         var bag = new ConcurrentBag<SpaceItem>();

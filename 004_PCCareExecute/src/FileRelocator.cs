@@ -141,7 +141,7 @@ public static class FileRelocator
     }
 
     /// <summary>跳过符号链接/联接点的枚举（踩过的坑 #14/#27：联接点会把一个文件重复数好几次）。</summary>
-    private static IEnumerable<string> EnumerateSafe(string dir)
+    private static IEnumerable<string> EnumerateSafe(string dir, List<string>? unreadable = null)
     {
         // An explicit stack is used instead of recursion, so depth is unlimited and the walk is
         // depth-first.
@@ -151,12 +151,13 @@ public static class FileRelocator
         {
             var cur = stack.Pop();
             string[] files;
-            // An unreadable folder is skipped entirely, including everything beneath it.
-            try { files = Directory.GetFiles(cur); } catch { continue; }
+            // An unreadable folder is skipped entirely, including everything beneath it, and is
+            // noted in unreadable when the caller passes a list.
+            try { files = Directory.GetFiles(cur); } catch { unreadable?.Add(cur); continue; }
             foreach (var f in files) yield return f;
 
             string[] subs;
-            try { subs = Directory.GetDirectories(cur); } catch { continue; }
+            try { subs = Directory.GetDirectories(cur); } catch { unreadable?.Add(cur); continue; }
             foreach (var sub in subs)
             {
                 // Junctions and symlinks are never pushed, so no file is counted or copied twice
@@ -279,7 +280,14 @@ public static class FileRelocator
 
         // 枚举出所有要搬的文件（跳过符号链接/联接点 —— 否则会把一个文件重复复制好几份，
         // 或者把源树搬空了却把 D 盘上的真文件给删了，踩过的坑 #14/#27）
-        var allFiles = EnumerateSafe(src).ToList();
+        var unreadable = new List<string>();
+        var allFiles = EnumerateSafe(src, unreadable).ToList();
+        // 读不了的文件夹里的文件搬不走，记成失败：不能报成功，也不能改系统位置
+        foreach (var dir in unreadable)
+        {
+            r.FailedFiles++;
+            r.Messages.Add($"⚠️ 读不了这个文件夹，里面的文件没搬：{Path.GetRelativePath(src, dir)}");
+        }
         // The list is materialized first so the total is known up front and deleting sources
         // cannot disturb the enumeration.
         int total = allFiles.Count;
@@ -362,6 +370,7 @@ public static class FileRelocator
                 r.Messages.Add($"⚠️ 失败：{rel} —— {ex.Message}");
             }
         }
+        Report(force: true, ref prog);
 
         // 搬完了，把系统的文档夹指向改到新位置（之后新存的文档自动进新盘）
         // 只有「真的系统文档夹」能改指向；"搬任意文件夹"只是搬个移动，不用也不能改系统文档夹路径。

@@ -135,11 +135,11 @@ public static class JunkCleaner
     private static IReadOnlyList<CleanupTarget> BuildTargets()
     {
         var list = new List<CleanupTarget>(StaticTargets);
-        // 多硬盘机器按盘枚举：回收站与根目录的 Thumbs.db 逐盘列出
+        // 按盘枚举：回收站与根目录的 Thumbs.db 逐盘列出
         var drives = SafeDrives();
-        // Recycle bin and root Thumbs.db targets are added only when more than one ready fixed
-        // drive is found; a single-drive machine gets neither.
-        if (drives.Count > 1)
+        // Recycle bin and root Thumbs.db targets are added whenever at least one ready fixed
+        // drive is found, one path per drive.
+        if (drives.Count > 0)
         {
             list.Add(new CleanupTarget { Id = "recycle-bin", Name = "回收站（所有硬盘）", Risk = "中", DefaultChecked = false,
                 What = $"各个硬盘回收站里已删除的文件。你的电脑上有 {drives.Count} 个盘（{string.Join("、", drives.Select(d => d.TrimEnd('\\')))}），每个盘都有独立的回收站",

@@ -94,6 +94,11 @@ public sealed class ExecuteTests : IDisposable
         var items = DiskAnalyzer.Analyze(Path.Combine(_root, "disk"), topN: 2);
         Assert.Equal(["big", "mid"], items.Select(i => i.Name));
         Assert.Equal(2000, items[1].Bytes);
+
+        // Each profile's folders under Users are measured like first-level folders (named "\Users" so the path ends as on Windows).
+        Write("users-disk/\\Users/bob/Documents/work/report.docx", 4000);
+        var profile = Assert.Single(DiskAnalyzer.Analyze(Path.Combine(_root, "users-disk")));
+        Assert.Equal(("Documents", 4000L), (profile.Name, profile.Bytes));
     }
 
     [Fact]
