@@ -123,13 +123,13 @@ public static class HealthScorer
         if (p.Disks.Count == 0)
             return Unknown(d, "未能读取磁盘信息");
 
-        // Only when every disk is unreadable is the dimension unknown; otherwise unreadable disks
-        // score 100 and cannot be chosen as worst over a readable one.
+        // Only when every disk is unreadable is the dimension unknown; otherwise the worst disk
+        // is chosen among the readable ones only.
         if (p.Disks.All(x => x.Smart == "Unknown"))
             return Unknown(d, "SMART 状态未能读取（部分硬盘盒/USB 盘不支持）");
 
         // 恒取最严重的一块。
-        var worst = p.Disks.MinBy(x => SmartScore(x.Smart))!;
+        var worst = p.Disks.Where(x => x.Smart != "Unknown").MinBy(x => SmartScore(x.Smart))!;
 
         var detail = worst.Smart switch
         {
