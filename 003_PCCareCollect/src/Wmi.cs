@@ -15,9 +15,11 @@ internal static class Wmi
     public static List<ManagementBaseObject> Query(string wql, string scope = CimV2)
     {
         var list = new List<ManagementBaseObject>();
-        // Disposing the searcher does not dispose the returned objects; the caller holds them.
+        // Disposing the searcher and the result collection does not dispose the returned objects;
+        // the caller holds them.
         using var s = new ManagementObjectSearcher(new ManagementScope(scope), new ObjectQuery(wql));
-        foreach (ManagementBaseObject o in s.Get()) list.Add(o);
+        using var results = s.Get();
+        foreach (ManagementBaseObject o in results) list.Add(o);
         return list;
     }
 
