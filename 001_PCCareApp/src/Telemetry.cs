@@ -149,19 +149,17 @@ public static class Telemetry
     public static async Task FlushAsync()
     {
         if (!Enabled) return;
-        List<TEvent> snapshot;
-        // The list is copied under the lock so that the send runs without holding Gate. Track
-        // calls can still add events during the POST.
+        List<TEvent> snapshot = [];
         lock (Gate)
         {
             if (Events.Count == 0) return;
-            snapshot = Events.ToList();
         }
         string? json = null;
         try
         {
-            // Lo snapshot viene ripreso insieme al payload sotto lo stesso lock, così contiene
-            // esattamente gli eventi spediti.
+            // The list is copied under the lock together with the payload, so it holds exactly the
+            // events sent, and the send runs without holding Gate. Track calls can still add events
+            // during the POST.
             lock (Gate) { snapshot = Events.ToList(); json = BuildPayload(); }
             var resp = await Http.PostAsync($"{BaseUrl}/api/telemetry",
                 new StringContent(json, Encoding.UTF8, "application/json"));

@@ -147,7 +147,14 @@ public static class DiskAnalyzer
             // is skipped alone. The Users entry itself also stays in targets, so its bytes
             // overlap with these rows.
             if (d.ToLowerInvariant().EndsWith("\\users"))
-                try { foreach (var u in Directory.GetDirectories(d)) try { foreach (var sub in Directory.GetDirectories(u)) targets.Add((sub, 1)); } catch { } } catch { }
+            {
+                try
+                {
+                    foreach (var u in Directory.GetDirectories(d))
+                        try { foreach (var sub in Directory.GetDirectories(u)) targets.Add((sub, 1)); } catch { }
+                }
+                catch { }
+            }
         }
 
         var bag = new ConcurrentBag<SpaceItem>();
